@@ -211,7 +211,7 @@ test_mode: {tm}
     static string RandomPw(int n)
     {
         const string abc = "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789";
-        var b = RandomNumberGenerator.GetBytes(n); var sb = new StringBuilder(n);
+        var b = new byte[n]; RandomNumberGenerator.Create().GetBytes(b); var sb = new StringBuilder(n);
         // The alphabet has 56 characters, so 256 % 56 = 32 means byte values 0–31 map to the first
         // 32 letters one extra time each.
         foreach (var x in b) sb.Append(abc[x % abc.Length]);
