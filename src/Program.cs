@@ -18,7 +18,7 @@ static class Program
     const string UninstKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + ServiceName;
     public const string UserManual = "xwebmon_Manual_EL.pdf";
     public const string InstallGuide = "xwebmon_Install_Windows_EL.pdf";
-    static readonly string InstallDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "xwebmon");
+    static readonly string InstallDir = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "xwebmon"));
     static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "xwebmon");
     static string Exe => Path.Combine(InstallDir, "xwebmon.exe");
     static string Config => Path.Combine(DataDir, "config.yaml");
@@ -33,9 +33,7 @@ static class Program
         int port = 8080; string pw = null;
         foreach (var a in args)
         {
-            // A bad /port= value leaves port at 0, because TryParse sets it on failure; /S then
-            // checks port 0.
-            if (a.StartsWith("/port=", StringComparison.OrdinalIgnoreCase)) int.TryParse(a[6..], out port);
+            if (a.StartsWith("/port=", StringComparison.OrdinalIgnoreCase)) port = int.TryParse(a[6..], out var p) ? p : port;
             else if (a.StartsWith("/pw=", StringComparison.OrdinalIgnoreCase)) pw = a[4..];
         }
         if (uninstall)
@@ -105,7 +103,7 @@ test_mode: {tm}
         // Restarts the service 5 s after each of its first three failures; the failure count
         // resets after 86400 s (one day).
         Run("sc", "failure xwebmon reset= 86400 actions= restart/5000/restart/5000/restart/5000", out _);
-        string self = Process.GetCurrentProcess().MainModule.FileName;
+        string self = Application.ExecutablePath;
         // The setup copies itself into the install folder so the uninstall entry and Start-menu
         // link have a binary to run; no copy is made when already running from there.
         if (!string.Equals(self, SetupCopy, StringComparison.OrdinalIgnoreCase)) File.Copy(self, SetupCopy, true);
