@@ -1,0 +1,50 @@
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace XwebmonSetupRust.Tests;
+
+public class WindowTests : System.IDisposable
+{
+    readonly Sandbox box = new();
+    public void Dispose() => box.Dispose();
+
+    // Clicks the button, then closes each message box that the click opens, as its user would.
+    static void Click(Form form, Button button)
+    {
+        using var timer = new Timer { Interval = 100 };
+        timer.Tick += (_, _) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Close(); };
+        timer.Start();
+        button.PerformClick();
+    }
+
+    [Fact]
+    public void WindowOpensTheManualInstallsShowingThePasswordAndUninstalls()
+    {
+        box.Enter();
+        int port = Sandbox.FreePort();
+        string extracted = Path.Combine(Path.GetTempPath(), Program.UserManual);
+        File.Delete(extracted);
+        using var form = new SetupForm(port);
+        form.Show();
+        var buttons = form.Controls.OfType<Button>().ToArray();
+        Button install = buttons[0], uninstall = buttons[1], manual = buttons[2];
+        Click(form, manual); // not installed yet: the embedded manual
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Sandbox.Here, "../../../../docs", Program.UserManual)), File.ReadAllBytes(extracted));
+        Assert.Equal("Εγκατάσταση", install.Text);
+        Assert.False(uninstall.Enabled);
+        form.Controls.OfType<CheckBox>().Single().Checked = true;
+        Click(form, install);
+        string pw = form.Controls.OfType<TextBox>().Single().Text;
+        Assert.Matches("^[A-Za-z2-9]{16}$", pw);
+        string config = File.ReadAllText(Sandbox.Config);
+        Assert.Contains($"\n  port: {port}\n", config);
+        Assert.Contains($"\n  password: \"{pw}\"\n", config);
+        Assert.Contains("\ntest_mode: true\n", config);
+        Assert.Equal("Ενημέρωση", install.Text);
+        Click(form, uninstall);
+        Assert.Contains("FAILED 1060", box.Sc("query xwebmon"));
+        Assert.Equal("Εγκατάσταση", install.Text);
+    }
+}
