@@ -10,7 +10,8 @@ using Xunit;
 
 namespace XwebmonSetupRust.Tests;
 
-// Each test gets its own stand-in state, registry and working folder, on a machine without /usr/share/xwebmon.
+// The base of the test classes: each test gets its own stand-in state, registry and working folder,
+// on a machine without /usr/share/xwebmon.
 public class Sandbox : IDisposable
 {
     public static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
