@@ -84,7 +84,7 @@ web:
   trusted_proxy: """"
 auth:
   user: admin
-  password: ""{adminPw}""
+  password: ""{adminPw.Replace("\\", "\\\\").Replace("\"", "\\\"")}""
 test_mode: {tm}
 ";
             File.WriteAllText(Config, yaml, new UTF8Encoding(false));
@@ -200,9 +200,10 @@ test_mode: {tm}
     static int Run(string file, string args, out string output)
     {
         using var p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true });
-        // Both streams are read to the end before WaitForExit, so a chatty child cannot block on a
-        // full pipe while this waits for it.
-        output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        // stderr is read on its own task while stdout is read here, so a chatty child cannot block
+        // on a full pipe while this waits for it.
+        var err = p.StandardError.ReadToEndAsync();
+        output = p.StandardOutput.ReadToEnd() + err.Result;
         p.WaitForExit(); return p.ExitCode;
     }
 

@@ -37,10 +37,10 @@ public class CommandLineTests : Sandbox
     public void UpdateKeepsPasswordAndRewritesPortAndTestMode()
     {
         int first = FreePort(), second = first + 1;
-        Assert.Equal(0, Setup($"/S /port={first} /pw=kept"));
+        Assert.Equal(0, Setup($"/S /port={first} '/pw=k\"e\\pt'"));
         Assert.Equal(0, Setup($"/S /port={second} /pw=ignored /test"));
         string config = File.ReadAllText(Config);
-        Assert.Contains("\n  password: \"kept\"\n", config);
+        Assert.Contains("\n  password: \"k\\\"e\\\\pt\"\n", config); // as YAML reads k"e\pt
         Assert.Contains($"\nweb:\n  bind: 0.0.0.0\n  port: {second}\n", config);
         Assert.Contains("\ntest_mode: true\n", config);
         Assert.Contains("RUNNING", Sc("query xwebmon"));
