@@ -17,7 +17,7 @@ class SetupForm : Form
     {
         Text = "Ρύθμιση xwebmon"; ClientSize = new(380, 225); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
         int cur = Program.CurrentConfigPort();
-        port.Value = cur > 0 ? cur : startPort;
+        port.Value = Math.Max(port.Minimum, Math.Min(port.Maximum, cur > 0 ? cur : startPort));
         Controls.AddRange(new Control[] {
             new Label { Text = "Θύρα web:", Location = new(15, 18), AutoSize = true }, port, test,
             new Label { Text = "Κωδικός διαχειριστή:", Location = new(15, 83), AutoSize = true }, pw,

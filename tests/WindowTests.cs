@@ -24,6 +24,7 @@ public class WindowTests : Sandbox
         string extracted = Path.Combine(Path.GetTempPath(), Program.UserManual);
         File.Delete(extracted);
         using var form = new SetupForm(port);
+        using (var far = new SetupForm(70000)) Assert.Equal(65535, far.Controls.OfType<NumericUpDown>().Single().Value);
         form.Show();
         var buttons = form.Controls.OfType<Button>().ToArray();
         Button install = buttons[0], uninstall = buttons[1], manual = buttons[2];
