@@ -102,7 +102,7 @@ test_mode: {tm}
         if (rc != 0) throw new Exception("Αποτυχία εγκατάστασης υπηρεσίας: " + o.Trim());
         // Restarts the service 5 s after each of its first three failures; the failure count
         // resets after 86400 s (one day).
-        Run("sc", "failure xwebmon reset= 86400 actions= restart/5000/restart/5000/restart/5000", out _);
+        Run("sc", "failure " + ServiceName + " reset= 86400 actions= restart/5000/restart/5000/restart/5000", out _);
         string self = Application.ExecutablePath;
         // The setup copies itself into the install folder so the uninstall entry and Start-menu
         // link have a binary to run; no copy is made when already running from there.
